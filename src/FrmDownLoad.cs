@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Windows.Forms;
 using System.Drawing;
 using System.Threading;
-using EVMETOR.Common.Upgrade;
 using System.IO;
 using System.Data;
 using System.Linq;
@@ -577,7 +576,7 @@ namespace EVMETOR.DownLoad
                     DisplayMsg(string.Format("正在下载文件:{0}  {1}/{2}", file.Name, num, total), 2);
                     num++;
                     string downloadUrl = UpgradeUtils.GetDownloadFileURL(file.DownloadFileName, version, _product);
-                    _manager.DownloadFile(downloadUrl, file.TempFile, file.Name);
+                    if (!_manager.DownloadFile(downloadUrl, file.TempFile, file.Name)) return new List<UpdateFile>();
                 }
                 isDownLoadFinished = true;
 
