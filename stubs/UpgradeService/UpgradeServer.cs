@@ -16,11 +16,10 @@ namespace EVMETOR.Stubs
     /// <summary>
     /// 升级服务替身：按发布目录回答升级程序的请求
     /// </summary>
-    public class UpgradeServer : IDisposable
+    public class UpgradeServer
     {
         private readonly string _root;
         private readonly HttpListener _listener = new HttpListener();
-        private Thread _thread;
 
         public UpgradeServer(string root, int port)
         {
@@ -31,18 +30,12 @@ namespace EVMETOR.Stubs
         public void Start()
         {
             _listener.Start();
-            _thread = new Thread(Serve) { IsBackground = true };
-            _thread.Start();
+            new Thread(Serve) { IsBackground = true }.Start();
         }
 
         public void Stop()
         {
             _listener.Close();
-        }
-
-        public void Dispose()
-        {
-            Stop();
         }
 
         private void Serve()

@@ -31,13 +31,14 @@ namespace EVMETOR.DownLoad.Tests
                 string config = Path.Combine(site.Install, "Data", configName);
                 site.RunUpdater();
 
-                Assert.True(Site.WaitFor(() => Setting(config, "Version") == "1.1.0.0", 60), site.Log);
+                // 更新完成 is logged after the new Version is saved.
+                Assert.True(Site.WaitFor(() => site.Log.Contains("更新完成"), 60), site.Log);
+                Assert.Equal("1.1.0.0", Setting(config, "Version"));
                 Assert.Equal("new readme", File.ReadAllText(Path.Combine(site.Install, "readme.txt")));
                 Assert.Equal("plugin", File.ReadAllText(Path.Combine(site.Install, "Plugins", "plugin.txt")));
                 Assert.Equal("new readme", File.ReadAllText(Path.Combine(site.Install, "Update", "Down", "readme.txt")));
                 Assert.Equal("plugin", File.ReadAllText(Path.Combine(site.Install, "Update", "Down", "Plugins", "plugin.txt")));
                 Assert.NotEqual("not the updater", File.ReadAllText(Path.Combine(site.Install, "EVMETOR.DownLoad.exe")));
-                Assert.Contains("更新完成", site.Log);
             }
         }
 

@@ -88,7 +88,15 @@ namespace EVMETOR.DownLoad.Tests
             get
             {
                 string log = Path.Combine(Install, "Update", "DownLoadLog.txt");
-                return File.Exists(log) ? File.ReadAllText(log) : string.Empty;
+                if (!File.Exists(log))
+                {
+                    return string.Empty;
+                }
+                // The running updater still appends to it.
+                using (StreamReader reader = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                {
+                    return reader.ReadToEnd();
+                }
             }
         }
 
