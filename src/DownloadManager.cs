@@ -189,9 +189,10 @@ namespace EVMETOR.DownLoad
                     }
 
                     // A cancelled download reports 100 percent with its own message, leaves the
-                    // partial file on disk and returns false.
+                    // partial file on disk and returns false; the next download runs again.
                     if (_cancelDownload)
                     {
+                        _cancelDownload = false;
                         //下载结束
                         DownloadInfo info = new DownloadInfo();
                         info.Message = "已取消下载";

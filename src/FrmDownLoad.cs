@@ -65,6 +65,7 @@ namespace EVMETOR.DownLoad
                 e.Graphics.DrawString((e.RowIndex + 1).ToString(), dgv.DefaultCellStyle.Font, _brush, e.RowBounds.Location.X + 10, newY);
 
             }
+            _brush.Dispose();
         }
 
         private void FrmDownLoad_Load(object sender, EventArgs e)
@@ -473,7 +474,7 @@ namespace EVMETOR.DownLoad
                     }
                     catch (Exception ex)
                     {
-                        msg = string.Format("覆盖文件{0}失败:" + ex.Message.ToString(), item.DownloadFileName); Program.Log("覆盖文件失败:" + ex.ToString()); continue;
+                        msg = string.Format("覆盖文件{0}失败:" + ex.Message.ToString(), item.DownloadFileName); Program.Log("覆盖文件失败:" + ex.ToString()); return false;
                     }
                     if (string.IsNullOrEmpty(item.RelativePath) || item.RelativePath.Equals("\\") ||
                         item.RelativePath.Equals("/"))
@@ -499,8 +500,11 @@ namespace EVMETOR.DownLoad
                             Program.Log(string.Format("文件[{0}]不存在，下载数据异常，将重新进行下载", item.TempFile.ToString()));
                             return false;
                         }
+                        if (item.DownloadFileName.ToLower().Contains("evmetor.download")) continue;
                         File.Copy(item.TempFile, item.TargetFile, true);
-                        File.Copy(item.TempFile, Path.Combine(this.DownBakFile, item.RelativePath, item.Name), true);
+                        string bakFile = Path.Combine(this.DownBakFile, item.DownloadFileName);
+                        Directory.CreateDirectory(Path.GetDirectoryName(bakFile));
+                        File.Copy(item.TempFile, bakFile, true);
                     }
                 }
                 return true;

@@ -93,6 +93,11 @@ namespace EVMETOR.DownLoad
 
             if (WebRequest.DefaultWebProxy != null)
             {
+                // A request that the custom proxy has already sent cannot take another proxy.
+                if (CustomWebProxy != null)
+                {
+                    request = GetWebRequest(address);
+                }
                 request.Proxy = WebRequest.DefaultWebProxy;
 
                 // This writes credentials onto the shared default proxy object, so the change

@@ -68,10 +68,10 @@ namespace EVMETOR.DownLoad
                 TargetFile = targetFile;
                 return;
             }
-            // A leading separator would make Path.Combine treat RelativePath as rooted and drop
+            // A leading "\" or "/" would make Path.Combine treat RelativePath as rooted and drop
             // downloadPath and targetPath. This also changes RelativePath on the object for later
             // reads.
-            if (RelativePath.StartsWith(Path.DirectorySeparatorChar.ToString())) //如果相对路径以目录分隔符开始
+            if (RelativePath.StartsWith("\\") || RelativePath.StartsWith("/")) //如果相对路径以目录分隔符开始
                 RelativePath = RelativePath.Substring(1); //去掉相对路径第一个目录分隔符
 
             string tempFile2 = Path.Combine(downloadPath, RelativePath, Name);

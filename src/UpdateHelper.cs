@@ -371,7 +371,7 @@ namespace EVMETOR.DownLoad
                     index++;
                     byte[] bytes = UpgradeUtils.DownloadFile(item.DownloadFileName, version, _product);
                     _per += per;
-                    if (bytes.Count() > 0)
+                    if (bytes != null)
                     {
                         File.WriteAllBytes(item.TempFile, bytes);
 
@@ -434,7 +434,7 @@ namespace EVMETOR.DownLoad
             catch (Exception exp)
             {
                 Program.Log(file.DownloadFileName + "对比版本异常：" + exp.ToString());
-                return false;
+                return true;
             }
         }
         /// <summary>
@@ -446,7 +446,7 @@ namespace EVMETOR.DownLoad
         {
             try
             {
-                using (FileStream file = new FileStream(fileName, System.IO.FileMode.Open))
+                using (FileStream file = new FileStream(fileName, System.IO.FileMode.Open, FileAccess.Read))
                 {
                     MD5 md5 = new MD5CryptoServiceProvider();
                     byte[] retVal = md5.ComputeHash(file);
@@ -640,7 +640,7 @@ namespace EVMETOR.DownLoad
                 var ele = elements.Where(x => x.Name == "ServerAddress").FirstOrDefault();
                 if (ele == null)
                 {
-                    errMsg = string.Format(@"读取服务地址失败，请检查注册配置文件是否正常！\'r\n" + configFile);
+                    errMsg = string.Format("读取服务地址失败，请检查注册配置文件是否正常！\r\n" + configFile);
                     _refreshUI("--" + errMsg, 1);
                     return false;
                 }
@@ -738,7 +738,7 @@ namespace EVMETOR.DownLoad
                 return;
             }
             //客户端 保存新的出品端版本号到配置文件
-            if (!string.IsNullOrWhiteSpace(_product) && _product.Equals("client"))
+            if (!string.IsNullOrWhiteSpace(_product) && _product.Equals("client") && !string.IsNullOrEmpty(_newMakeoutZipVersion))
             {
                 SaveSetting("makeoutZipVersion", _newMakeoutZipVersion);
             }

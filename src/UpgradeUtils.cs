@@ -101,7 +101,7 @@ namespace EVMETOR.DownLoad
             {
                 throw new ArgumentException("参数:product非法");
             }
-            string url = string.Format("UpgradeService/DownloadFile?fileName={0}&product={1}&version={2}", fileName, product, version);
+            string url = string.Format("UpgradeService/DownloadFile?fileName={0}&product={1}&version={2}", Uri.EscapeDataString(fileName), product, version);
             var uri = new Uri(UpdateBaseAddress, url);
             HttpWebRequest request = WebRequest.Create(uri) as HttpWebRequest;
             request.Method = "GET";
@@ -137,7 +137,7 @@ namespace EVMETOR.DownLoad
             {
                 throw new ArgumentException("参数:product非法");
             }
-            string url = string.Format("UpgradeService/DownloadFile?fileName={0}&product={1}&version={2}", fileName, product, version);
+            string url = string.Format("UpgradeService/DownloadFile?fileName={0}&product={1}&version={2}", Uri.EscapeDataString(fileName), product, version);
             var uri = new Uri(UpdateBaseAddress, url);
 
             return uri.ToString();

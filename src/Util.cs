@@ -38,11 +38,15 @@ namespace EVMETOR.DownLoad
                 {
                     FileAttributes fileAttributes = File.GetAttributes(filePath);
                     // Only the read-only attribute is cleared before retrying; if the file is not
-                    // read-only the access error is swallowed and the file remains.
+                    // read-only the access error propagates.
                     if (((fileAttributes & FileAttributes.ReadOnly)).Equals(FileAttributes.ReadOnly))
                     {
                         File.SetAttributes(filePath, fileAttributes & ~ FileAttributes.ReadOnly);
                         File.Delete(filePath);
+                    }
+                    else
+                    {
+                        throw;
                     }
                     
 

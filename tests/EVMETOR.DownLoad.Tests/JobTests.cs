@@ -1,6 +1,9 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Threading;
 using System.Xml.Linq;
 using ICSharpCode.SharpZipLib.Zip;
 using Xunit;
@@ -61,18 +64,73 @@ namespace EVMETOR.DownLoad.Tests
         public void WindowInstallsNothingWhenAFileFailsToDownload()
         {
             using (Site site = new Site())
+            using (HttpListener front = new HttpListener())
             {
-                // The name is cut at '&' in the download query, so the service answers 404.
-                site.Release("client", "1.1.0.0", "a&b.txt=unreachable", "readme.txt=new readme");
-                site.Product("EVMETOR.Client.exe", "EVMETOR.Client.xml", null);
+                // In front of the service, which fails to send a.txt.
+                int port = Site.FreePort();
+                front.Prefixes.Add(string.Format("http://127.0.0.1:{0}/", port));
+                front.Start();
+                new Thread(() =>
+                {
+                    try
+                    {
+                        while (true)
+                        {
+                            HttpListenerContext context = front.GetContext();
+                            if (context.Request.RawUrl.Contains("a.txt"))
+                            {
+                                context.Response.StatusCode = 404;
+                            }
+                            else
+                            {
+                                byte[] bytes = new WebClient().DownloadData(new Uri(site.BaseAddress, context.Request.RawUrl));
+                                context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                            }
+                            context.Response.Close();
+                        }
+                    }
+                    catch (Exception)
+                    {
+                    }
+                }) { IsBackground = true }.Start();
+                site.Release("client", "1.1.0.0", "a.txt=unreachable", "readme.txt=new readme");
+                site.Product("EVMETOR.Client.exe", "EVMETOR.Client.xml", Site.Elements(port, null));
                 Site.Write(Path.Combine(site.Install, "readme.txt"), "old readme");
                 site.RunUpdater();
 
-                Assert.True(Site.WaitFor(() => site.Log.Contains("a&b.txt"), 30), site.Log);
+                Assert.True(Site.WaitFor(() => site.Log.Contains("正在下载文件:a.txt"), 30), site.Log);
                 Assert.False(Site.WaitFor(() => site.Log.Contains("更新完成"), 8), site.Log);
-                Assert.False(File.Exists(Path.Combine(site.Install, "a&b.txt")));
+                Assert.False(File.Exists(Path.Combine(site.Install, "a.txt")));
                 Assert.Equal("old readme", File.ReadAllText(Path.Combine(site.Install, "readme.txt")));
                 Assert.Equal("1.0.0.0", Setting(Path.Combine(site.Install, "Data", "EVMETOR.Client.xml"), "Version"));
+            }
+        }
+
+        [Fact]
+        public void WindowRecordsNoUpdateWhenAFileCannotBeCopied()
+        {
+            using (Site site = new Site())
+            {
+                site.Release("client", "1.1.0.0", "busy.bin=new", "readme.txt=new readme");
+                site.Product("EVMETOR.Client.exe", "EVMETOR.Client.xml", null);
+                // A running program's file cannot be written.
+                string busy = Path.Combine(site.Install, "busy.bin");
+                File.Copy("/bin/sleep", busy);
+                using (Process running = Process.Start(new ProcessStartInfo(busy, "60") { UseShellExecute = false }))
+                {
+                    try
+                    {
+                        site.RunUpdater();
+
+                        Assert.True(Site.WaitFor(() => site.Log.Contains("覆盖文件失败"), 30), site.Log);
+                        Assert.False(Site.WaitFor(() => site.Log.Contains("更新完成"), 8), site.Log);
+                        Assert.Equal("1.0.0.0", Setting(Path.Combine(site.Install, "Data", "EVMETOR.Client.xml"), "Version"));
+                    }
+                    finally
+                    {
+                        running.Kill();
+                    }
+                }
             }
         }
 
@@ -81,8 +139,8 @@ namespace EVMETOR.DownLoad.Tests
         {
             using (Site site = new Site())
             {
-                site.Release("client", "1.1.0.0", "readme.txt=new readme", "Plugins/plugin.txt=plugin");
-                site.Product("EVMETOR.Client.exe", "EVMETOR.Client.xml", null);
+                site.Release("client", "1.1.0.0", "readme.txt=new readme", "Plugins/plugin.txt=plugin", "empty.txt=");
+                site.Product("EVMETOR.Client.exe", "EVMETOR.Client.xml", Site.Elements(site.Port, "<makeoutZipVersion>2.0</makeoutZipVersion>"));
                 Site.Write(Path.Combine(site.Install, "old.txt"), "installed");
 
                 Assert.Null(HelperRunner.In(site.Install).InitAndStart());
@@ -96,7 +154,9 @@ namespace EVMETOR.DownLoad.Tests
                 }
                 Assert.Equal("new readme", File.ReadAllText(Path.Combine(site.Install, "readme.txt")));
                 Assert.Equal("plugin", File.ReadAllText(Path.Combine(site.Install, "Plugins", "plugin.txt")));
-                Assert.NotNull(Setting(Path.Combine(site.Install, "Data", "EVMETOR.Client.xml"), "makeoutZipVersion"));
+                Assert.True(File.Exists(Path.Combine(site.Install, "empty.txt")));
+                // No makeout version was handed in, so the stored one stays.
+                Assert.Equal("2.0", Setting(Path.Combine(site.Install, "Data", "EVMETOR.Client.xml"), "makeoutZipVersion"));
                 Assert.True(File.Exists(Path.Combine(site.Install, "EVMETOR.Client.log")));
             }
         }

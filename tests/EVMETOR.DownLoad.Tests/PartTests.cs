@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
+using System.Net;
 using ICSharpCode.SharpZipLib.Zip;
 using Xunit;
 
@@ -49,6 +50,11 @@ namespace EVMETOR.DownLoad.Tests
             Assert.Equal(Path.Combine(_dir, "app", "A", "B", "b.txt"), file.TargetFile);
             Assert.Equal(Path.Combine("A", "B", "b.txt"), file.DownloadFileName);
 
+            // The other separator leads an entry too.
+            UpdateFile other = new UpdateFile { Name = "o.txt", RelativePath = (sep == "/" ? "\\" : "/") + "C" };
+            other.CombinationFilePath(Path.Combine(_dir, "cache"), Path.Combine(_dir, "app"));
+            Assert.Equal(Path.Combine(_dir, "app", "C", "o.txt"), other.TargetFile);
+
             UpdateFile evil = new UpdateFile { Name = "c.txt", RelativePath = Path.Combine("..", "evil") };
             Assert.Throws<InvalidOperationException>(() => evil.CombinationFilePath(Path.Combine(_dir, "cache2"), Path.Combine(_dir, "app2")));
             Assert.False(Directory.Exists(Path.Combine(_dir, "evil")));
@@ -79,6 +85,10 @@ namespace EVMETOR.DownLoad.Tests
                 manager.Cancel();
                 Assert.False(manager.DownloadFile(url, target, "big.bin"));
                 Assert.Equal("已取消下载", reports.Last().Message);
+
+                // The cancel ends that download only.
+                Assert.True(manager.DownloadFile(url, target, "big.bin"));
+                Assert.Equal(5000, new FileInfo(target).Length);
             }
         }
 
@@ -109,6 +119,38 @@ namespace EVMETOR.DownLoad.Tests
 
             Assert.False(File.Exists(file));
             Assert.Throws<ArgumentNullException>(() => Util.DeleteFileIfExists(string.Empty));
+        }
+
+        [Fact]
+        public void MyWebClientGoesOnWithoutACustomProxyThatFails()
+        {
+            using (Site site = new Site())
+            using (MyWebClient client = new MyWebClient())
+            {
+                site.Release("client", "1.0.0.0", "readme.txt=readme");
+                // Nothing listens at the proxy.
+                client.CustomWebProxy = new EveryAddressProxy(string.Format("http://127.0.0.1:{0}/", Site.FreePort()));
+
+                Assert.Equal("readme", client.DownloadString(site.BaseAddress + "UpgradeService/DownloadFile?fileName=readme.txt&product=client&version=1.0.0.0"));
+            }
+        }
+
+        /// <summary>A proxy that this machine's own addresses go through too.</summary>
+        private sealed class EveryAddressProxy : WebProxy, IWebProxy
+        {
+            public EveryAddressProxy(string address) : base(address)
+            {
+            }
+
+            bool IWebProxy.IsBypassed(Uri host)
+            {
+                return false;
+            }
+
+            Uri IWebProxy.GetProxy(Uri destination)
+            {
+                return Address;
+            }
         }
 
         [Theory]

@@ -28,10 +28,7 @@ namespace EVMETOR.DownLoad.Tests
         {
             Directory.CreateDirectory(Install);
             Directory.CreateDirectory(Releases);
-            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            Port = ((IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
+            Port = FreePort();
             _server = new UpgradeServer(Releases, Port);
             _server.Start();
         }
@@ -39,6 +36,21 @@ namespace EVMETOR.DownLoad.Tests
         public string Install { get { return Path.Combine(Root, "install"); } }
         public string Releases { get { return Path.Combine(Root, "releases"); } }
         public Uri BaseAddress { get { return new Uri(string.Format("http://127.0.0.1:{0}/", Port)); } }
+
+        public static int FreePort()
+        {
+            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            return port;
+        }
+
+        /// <summary>The elements of a config whose service is at port.</summary>
+        public static string Elements(int port, string more)
+        {
+            return string.Format("<ServerAddress>http://127.0.0.1:{0}/</ServerAddress><Version>1.0.0.0</Version>{1}", port - 100, more);
+        }
 
         public static void Write(string path, string text)
         {
@@ -78,8 +90,7 @@ namespace EVMETOR.DownLoad.Tests
             }
             if (config != null)
             {
-                Write(Path.Combine(Install, "Data", config), string.Format("<Config>{0}</Config>", elements
-                    ?? string.Format("<ServerAddress>http://127.0.0.1:{0}/</ServerAddress><Version>1.0.0.0</Version>", Port - 100)));
+                Write(Path.Combine(Install, "Data", config), string.Format("<Config>{0}</Config>", elements ?? Elements(Port, null)));
             }
         }
 
