@@ -47,14 +47,14 @@ namespace EVMETOR.DownLoad
         private void dgvDown_RowPostPaint(object sender, DataGridViewRowPostPaintEventArgs e)
         {
             DataGridView dgv = (DataGridView)sender;
-            SolidBrush _brush = new SolidBrush(dgv.RowHeadersDefaultCellStyle.ForeColor);
+            SolidBrush brush = new SolidBrush(dgv.RowHeadersDefaultCellStyle.ForeColor);
             var table = dgv.DataSource as DataTable;
             if (table != null && table.Columns.Contains("IsSummaryRow"))
             {
                 List<DataRow> rows = table.Select().Skip(0).Take(e.RowIndex + 1).Where(r => Convert.ToInt32(r["IsSummaryRow"]) == 1).ToList();
                 int num = e.RowIndex - rows.Count + 1;
                 bool isSummaryRow = Convert.ToInt32(table.Rows[e.RowIndex]["IsSummaryRow"]) == 1;
-                if (!isSummaryRow) e.Graphics.DrawString(num.ToString(), dgv.DefaultCellStyle.Font, _brush, e.RowBounds.Location.X + 10, e.RowBounds.Location.Y + 4);
+                if (!isSummaryRow) e.Graphics.DrawString(num.ToString(), dgv.DefaultCellStyle.Font, brush, e.RowBounds.Location.X + 10, e.RowBounds.Location.Y + 4);
             }
             else
             {
@@ -62,10 +62,10 @@ namespace EVMETOR.DownLoad
                 int rowNumber = 1;
                 float heith = size.Height * rowNumber;
                 float newY = e.RowBounds.Location.Y + e.RowBounds.Height / 2f - heith / 2;
-                e.Graphics.DrawString((e.RowIndex + 1).ToString(), dgv.DefaultCellStyle.Font, _brush, e.RowBounds.Location.X + 10, newY);
+                e.Graphics.DrawString((e.RowIndex + 1).ToString(), dgv.DefaultCellStyle.Font, brush, e.RowBounds.Location.X + 10, newY);
 
             }
-            _brush.Dispose();
+            brush.Dispose();
         }
 
         private void FrmDownLoad_Load(object sender, EventArgs e)

@@ -16,11 +16,11 @@ namespace EVMETOR.DownLoad
         [STAThread]
         static void Main(string[] args)
         {
-            bool flag=false;
+            bool createdNew=false;
             // The product name is the mutex name, so a second copy finds it already owned and
             // exits; the static field keeps the mutex alive while the form runs.
-            mutex = new Mutex(true, Application.ProductName, out flag);//创建新命名的互斥
-            if (!flag)
+            mutex = new Mutex(true, Application.ProductName, out createdNew);//创建新命名的互斥
+            if (!createdNew)
             {
                 MessageBox.Show("当前已有更新程序运行中，请稍候尝试！", "提示", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
                 mutex.Close();

@@ -75,8 +75,8 @@ namespace EVMETOR.DownLoad
 
             // 覆盖文件
             string msg = string.Empty;
-            bool b = CopyFiles(version, files, ref msg);
-            if (!b)
+            bool isSuccess = CopyFiles(version, files, ref msg);
+            if (!isSuccess)
             {
                 MessageBox.Show(msg, "提示",
                             MessageBoxButtons.OK,
@@ -195,12 +195,12 @@ namespace EVMETOR.DownLoad
             {
                 downLoadFiles = new List<UpdateFile>();
                 string productName = GetFileVersion(TargetFile).ProductName;
-                string strVersion = Path.Combine(UpdateCachePath, productName, "version.xml");
-                if (!File.Exists(strVersion))
+                string verFile = Path.Combine(UpdateCachePath, productName, "version.xml");
+                if (!File.Exists(verFile))
                 {
                     return true;
                 }
-                XDocument xDoc = XDocument.Load(strVersion);
+                XDocument xDoc = XDocument.Load(verFile);
                 string ver = xDoc.Element("Update").Attribute("Version").Value;
                 //若上一次没有下载完成，里面不会存在IsDownLoadFinished节点，则需要重新下载
                 string isDownLoadFinished = "N";
@@ -257,8 +257,8 @@ namespace EVMETOR.DownLoad
                          MD5 = strMD5
                      };
                      var productName = GetFileVersion(TargetFile).ProductName;
-                     string localFile = Path.Combine(UpdateCachePath, productName);
-                     file.CombinationFilePath(localFile, UpdateTargetPath);
+                     string cacheUpdatePath = Path.Combine(UpdateCachePath, productName);
+                     file.CombinationFilePath(cacheUpdatePath, UpdateTargetPath);
                      return file;
                  }).Where(f => CheckForUpdate(f)).ToList();
                 return files;
@@ -311,9 +311,9 @@ namespace EVMETOR.DownLoad
             _refreshUI("下载版本信息文件...", _per);
             string xmlContent = UpgradeUtils.GetVersionFile(version, _product);
             string productName = GetFileVersion(TargetFile).ProductName;
-            string strVersion = Path.Combine(UpdateCachePath, productName, "version.xml");
-            Program.Log("下载Version文件路径:" + strVersion);
-            File.WriteAllText(strVersion, xmlContent, Encoding.UTF8);
+            string verFile = Path.Combine(UpdateCachePath, productName, "version.xml");
+            Program.Log("下载Version文件路径:" + verFile);
+            File.WriteAllText(verFile, xmlContent, Encoding.UTF8);
             //备份数据目录，将文件放在新的升级目录中
             string bakVersionFile = Path.Combine(DownBakFile, "version.xml");
             if (File.Exists(bakVersionFile))
@@ -321,7 +321,7 @@ namespace EVMETOR.DownLoad
                 File.Delete(bakVersionFile);
             }
             File.WriteAllText(Path.Combine(DownBakFile, "version.xml"), xmlContent, Encoding.UTF8);
-            return strVersion;
+            return verFile;
         }
 
 
@@ -354,8 +354,8 @@ namespace EVMETOR.DownLoad
                         MD5 = strMD5
                     };
                     string productName = GetFileVersion(TargetFile).ProductName;
-                    string localFile = Path.Combine(UpdateCachePath, productName);
-                    file.CombinationFilePath(localFile, UpdateTargetPath);
+                    string cacheUpdatePath = Path.Combine(UpdateCachePath, productName);
+                    file.CombinationFilePath(cacheUpdatePath, UpdateTargetPath);
                     return file;
                 }).ToList();
                 int per = 1;
@@ -421,9 +421,9 @@ namespace EVMETOR.DownLoad
                     return !md5.Equals(file.MD5, StringComparison.CurrentCultureIgnoreCase);
                 }
                 //空白  硬盘警告   都是使用MD5对比， 到这里的文件非MD5对比的肯定存在Version
-                string fileMsg = GetFileVersion(file.TargetFile).FileVersion;
+                string fileVersion = GetFileVersion(file.TargetFile).FileVersion;
                 //使用版本号对比
-                if (fileMsg != null && fileMsg.Equals(file.Version, StringComparison.CurrentCultureIgnoreCase))
+                if (fileVersion != null && fileVersion.Equals(file.Version, StringComparison.CurrentCultureIgnoreCase))
                 {
                     string md5 = GetMD5HashFromFile(file.TargetFile);
                     return !md5.Equals(file.MD5, StringComparison.CurrentCultureIgnoreCase);
@@ -481,7 +481,7 @@ namespace EVMETOR.DownLoad
                     per = (100 - _per) / files.Count();
                 }
                 // 先验证文件是否存在
-                bool isExisted = false;
+                bool isReload = false;
                 foreach (var item in files)
                 {
                     _refreshUI(string.Format(@"正在更新文件:{0}", item.Name), _per);
@@ -489,7 +489,7 @@ namespace EVMETOR.DownLoad
                     {
                         msg = string.Format(@"文件[{0}]不存在，下载数据异常", item.TempFile.ToString());
                         Program.Log(string.Format(@"文件[{0}]不存在，下载数据异常，将重新进行下载", item.TempFile.ToString()));
-                        isExisted = true;
+                        isReload = true;
                         break;
                     }
 
@@ -507,7 +507,7 @@ namespace EVMETOR.DownLoad
                     }
                 }
 
-                if (isExisted)
+                if (isReload)
                 {
                     per = 1;
                     if (_per < 100 && files.Count() > 0)
@@ -678,12 +678,12 @@ namespace EVMETOR.DownLoad
             }
             //拿到服务器上发布的最新版本
             var lastVersion = UpgradeUtils.CheckLastServiceVersion(_product);
-            Version newJini = null;
-            Version oldJini = null;
+            Version newVer = null;
+            Version oldVer = null;
 
-            Version.TryParse(lastVersion, out newJini);
-            Version.TryParse(version, out oldJini);
-            if (newJini == null || newJini <= oldJini)
+            Version.TryParse(lastVersion, out newVer);
+            Version.TryParse(version, out oldVer);
+            if (newVer == null || newVer <= oldVer)
             {
                 errMsg = string.Format(@"当前程序已经是最新版本，不需要升级！");
                 _refreshUI("--" + errMsg, 1);
@@ -728,8 +728,8 @@ namespace EVMETOR.DownLoad
 
             // 覆盖文件
             string msg = string.Empty;
-            bool b = CopyFiles(version, files, ref msg);
-            if (!b)
+            bool isSuccess = CopyFiles(version, files, ref msg);
+            if (!isSuccess)
             {
                 MessageBox.Show(msg, "提示",
                             MessageBoxButtons.OK,
@@ -776,9 +776,9 @@ namespace EVMETOR.DownLoad
                 }
                 else
                 {
-                    var dtdEle = new XElement(configName);
-                    dtdEle.Value = value;
-                    srcXml.Root.Add(dtdEle);
+                    var element = new XElement(configName);
+                    element.Value = value;
+                    srcXml.Root.Add(element);
                 }
                 srcXml.Save(clientFile);
                 #endregion
