@@ -85,8 +85,8 @@ namespace EVMETOR.DownLoad
             bool ret = false;
             Stream responseStream = null;
             FileStream localStream = null;
-            double totalByotes = 0;
-            long totalRecieved = 0;
+            double totalBytes = 0;
+            long totalReceived = 0;
             // The stopwatch is shared across calls and restarted here, so the first speed sample
             // covers time from this point, including connecting.
             _downloadStopWatch.Start();
@@ -122,7 +122,7 @@ namespace EVMETOR.DownLoad
                     responseStream = webClient.OpenRead(actualUri); //加载链接
 
                     // Response headers are only available after OpenRead, so this must follow it.
-                    totalByotes = GetContentLength(webClient); //获取总共的字节数
+                    totalBytes = GetContentLength(webClient); //获取总共的字节数
 
 
 
@@ -138,7 +138,7 @@ namespace EVMETOR.DownLoad
                     while ((bytesRead = responseStream.Read(byteBuffer, 0, BufferSize)) > 0 && !_cancelDownload)
                     {
                         localStream.Write(byteBuffer, 0, bytesRead);
-                        totalRecieved += bytesRead;
+                        totalReceived += bytesRead;
                         sizeTemp += bytesRead;
 
                         int speed = 0;
@@ -161,28 +161,28 @@ namespace EVMETOR.DownLoad
                         }
 
                         double per = 0;                        
-                        if (totalByotes > 0)
+                        if (totalBytes > 0)
                         {
                             // Content-Length may be missing or smaller than the body; the ratio is
                             // capped at 1 and stays 0 when the length is unknown. Example: 300 of
                             // 1200 bytes gives 25.
-                            per = totalRecieved / totalByotes;
+                            per = totalReceived / totalBytes;
                             if (per > 1)
                                 per = 1;
                         }                        
                         
-                        int persent = (int)(per * 100);
-                        if (totalRecieved != 0)
+                        int percent = (int)(per * 100);
+                        if (totalReceived != 0)
                         {
                             DownloadInfo info = new DownloadInfo();
-                            info.AllByte = totalByotes / (1024.0);
+                            info.AllByte = totalBytes / (1024.0);
                             info.FilePath = fileName;
                             // Integer division, so the downloaded kilobytes are whole numbers,
                             // unlike AllByte.
-                            info.HasDownByte = totalRecieved / (1024);
+                            info.HasDownByte = totalReceived / (1024);
                             info.FileName = name;
                             info.Message = name;
-                            info.Persent = persent;
+                            info.Percent = percent;
                             info.Speed = speed;
                             DownloadingStatusChanged(info);
                         }
@@ -198,7 +198,7 @@ namespace EVMETOR.DownLoad
                         info.Message = "已取消下载";
                         info.FilePath = fileName;
                         info.FileName = name;
-                        info.Persent = 100;
+                        info.Percent = 100;
                         info.Speed = 0;
                         DownloadingStatusChanged(info);
 
@@ -244,13 +244,13 @@ namespace EVMETOR.DownLoad
                 info.Message = "xxx";
                 info.FileName = name;
                 info.FilePath = fileName;
-                info.Persent = 100;
+                info.Percent = 100;
 
                 info.Speed = 0;
-                info.AllByte = totalByotes / (1024.0);
+                info.AllByte = totalBytes / (1024.0);
                 // On success the final report uses the header length for both sizes, so with no
                 // Content-Length both are 0.
-                info.HasDownByte = totalByotes / (1024.0);
+                info.HasDownByte = totalBytes / (1024.0);
                 DownloadingStatusChanged(info);
 
             }
@@ -267,18 +267,18 @@ namespace EVMETOR.DownLoad
         /// <returns></returns>
         private static double GetContentLength(MyWebClient webClient)
         {
-            double totalByotes = 0;
+            double totalBytes = 0;
             // Returns 0 when the header is absent or not a number; callers treat 0 as unknown
             // size.
             if (webClient.ResponseHeaders[@"Content-Length"] != null)
             {
-                string strContlenth = webClient.ResponseHeaders[@"Content-Length"];
-                if (!double.TryParse(strContlenth, out totalByotes))
+                string contentLength = webClient.ResponseHeaders[@"Content-Length"];
+                if (!double.TryParse(contentLength, out totalBytes))
                 {
-                    totalByotes = 0;
+                    totalBytes = 0;
                 }
             }
-            return totalByotes;
+            return totalBytes;
         }
 
         /// <summary>
@@ -300,7 +300,7 @@ namespace EVMETOR.DownLoad
     {
         public string FileName { get; set; }
         public string FilePath { get; set; }
-        public int Persent { get; set; }
+        public int Percent { get; set; }
         public string Message { get; set; }
         public int Speed { get; set; }
         public double AllByte { get; set; }

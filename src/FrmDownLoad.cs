@@ -60,8 +60,8 @@ namespace EVMETOR.DownLoad
             {
                 SizeF size = e.Graphics.MeasureString((e.RowIndex + 1).ToString(), dgv.DefaultCellStyle.Font);
                 int rowNumber = 1;
-                float heith = size.Height * rowNumber;
-                float newY = e.RowBounds.Location.Y + e.RowBounds.Height / 2f - heith / 2;
+                float height = size.Height * rowNumber;
+                float newY = e.RowBounds.Location.Y + e.RowBounds.Height / 2f - height / 2;
                 e.Graphics.DrawString((e.RowIndex + 1).ToString(), dgv.DefaultCellStyle.Font, brush, e.RowBounds.Location.X + 10, newY);
 
             }
@@ -117,7 +117,7 @@ namespace EVMETOR.DownLoad
                 if (c != null)
                 {
                     index = c.Index;
-                    c.colPer = info.Persent.ToString("0") + "%";
+                    c.colPer = info.Percent.ToString("0") + "%";
                 }
                 if (this.IsDisposed) return;
                 this.BeginInvoke((MethodInvoker)(() =>
@@ -319,8 +319,8 @@ namespace EVMETOR.DownLoad
                 this.dgvDown.Refresh();
             }));
             string msg = string.Empty;
-            bool isSucess = CopyFiles(version, files, ref msg);
-            if (!isSucess)
+            bool isSuccess = CopyFiles(version, files, ref msg);
+            if (!isSuccess)
             {
                 MessageBox.Show(msg, "提示", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 Environment.Exit(0);

@@ -15,7 +15,7 @@ namespace EVMETOR.DownLoad
         /// </summary>
         /// <param name="relativeUrl">不带UpgradeService的相对路径，如果不带则自动补上UpgradeService/</param>
         /// <returns></returns>
-        internal static string InovkeUpdateService(string relativeUrl)
+        internal static string InvokeUpdateService(string relativeUrl)
         {
             //必须带UpgradeService
             if (!relativeUrl.StartsWith("UpgradeService", StringComparison.CurrentCultureIgnoreCase))
@@ -47,7 +47,7 @@ namespace EVMETOR.DownLoad
         /// <returns></returns>
         public static string CheckLastVersion()
         {
-            string result = UpgradeUtils.InovkeUpdateService("CheckLastVersion");
+            string result = UpgradeUtils.InvokeUpdateService("CheckLastVersion");
   
             return result;
         }
@@ -58,7 +58,7 @@ namespace EVMETOR.DownLoad
         /// <returns></returns>
         public static string CheckLastServiceVersion(string product)
         {
-            string result = UpgradeUtils.InovkeUpdateService(string.Format("CheckLastServiceVersion?product={0}", product));
+            string result = UpgradeUtils.InvokeUpdateService(string.Format("CheckLastServiceVersion?product={0}", product));
 
             return result;
         }
@@ -80,7 +80,7 @@ namespace EVMETOR.DownLoad
                 throw new ArgumentException("参数:product非法");
             }
             string url = string.Format("GetVersionFile?version={0}&product={1}", version, product);
-            string result = UpgradeUtils.InovkeUpdateService(url);
+            string result = UpgradeUtils.InvokeUpdateService(url);
 
             return result;
         }

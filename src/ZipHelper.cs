@@ -13,14 +13,14 @@ namespace EVMETOR.DownLoad
         /// 压缩文件夹，压缩包本身位于该文件夹内时不参与压缩
         /// </summary>
         /// <param name="folderToZip">要压缩的文件夹</param>
-        /// <param name="zipedFile">压缩包路径</param>
+        /// <param name="zipFile">压缩包路径</param>
         /// <param name="password">密码，为空则不加密</param>
         /// <returns></returns>
-        public bool ZipDirectory(string folderToZip, string zipedFile, string password)
+        public bool ZipDirectory(string folderToZip, string zipFile, string password)
         {
             string root = Path.GetFullPath(folderToZip).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
-            string zipFullName = Path.GetFullPath(zipedFile);
-            using (ZipOutputStream zipStream = new ZipOutputStream(File.Create(zipedFile)))
+            string zipFullName = Path.GetFullPath(zipFile);
+            using (ZipOutputStream zipStream = new ZipOutputStream(File.Create(zipFile)))
             {
                 if (!string.IsNullOrEmpty(password))
                 {

@@ -76,7 +76,7 @@ namespace EVMETOR.DownLoad.Tests
                 Assert.True(manager.DownloadFile(url, target, "big.bin"));
                 Assert.Equal(5000, new FileInfo(target).Length);
                 Assert.True(reports.Count > 1);
-                Assert.Equal(100, reports.Last().Persent);
+                Assert.Equal(100, reports.Last().Percent);
                 Assert.Equal("big.bin", reports.Last().FileName);
 
                 Assert.False(manager.DownloadFile(url.Replace("big.bin&", "none.bin&"), target, "none.bin"));
