@@ -41,14 +41,12 @@ namespace EVMETOR.DownLoad
             // result.
             try
             {
-                Stopwatch sw = Stopwatch.StartNew();
                 //下载文件
                 if (!WebClientDownloadInstallerFile(url, fileName, name, out temp))
                 {
                     return false;
                 }
 
-                sw.Stop();
                 FileInfo fInfo = new FileInfo(fileName);
                 long size = fInfo.Length;
                 ret = true;
@@ -149,7 +147,7 @@ namespace EVMETOR.DownLoad
                         {
 
                             double KByte = sizeTemp / 1024.0;
-                            double second = (_downloadStopWatch.ElapsedMilliseconds) / 1000.0;
+                            double second = _downloadStopWatch.ElapsedMilliseconds / 1000.0;
                             double speedTmp = KByte / second;
 
                             speed = (int)Math.Round(speedTmp, 0);
@@ -175,11 +173,11 @@ namespace EVMETOR.DownLoad
                         if (totalReceived != 0)
                         {
                             DownloadInfo info = new DownloadInfo();
-                            info.AllByte = totalBytes / (1024.0);
+                            info.AllByte = totalBytes / 1024.0;
                             info.FilePath = fileName;
                             // Integer division, so the downloaded kilobytes are whole numbers,
                             // unlike AllByte.
-                            info.HasDownByte = totalReceived / (1024);
+                            info.HasDownByte = totalReceived / 1024;
                             info.FileName = name;
                             info.Message = name;
                             info.Percent = percent;
@@ -247,10 +245,10 @@ namespace EVMETOR.DownLoad
                 info.Percent = 100;
 
                 info.Speed = 0;
-                info.AllByte = totalBytes / (1024.0);
+                info.AllByte = totalBytes / 1024.0;
                 // On success the final report uses the header length for both sizes, so with no
                 // Content-Length both are 0.
-                info.HasDownByte = totalBytes / (1024.0);
+                info.HasDownByte = totalBytes / 1024.0;
                 DownloadingStatusChanged(info);
 
             }

@@ -51,7 +51,7 @@ namespace EVMETOR.DownLoad
             var table = dgv.DataSource as DataTable;
             if (table != null && table.Columns.Contains("IsSummaryRow"))
             {
-                List<DataRow> rows = table.Select().Skip(0).Take(e.RowIndex + 1).Where(r => Convert.ToInt32(r["IsSummaryRow"]) == 1).ToList();
+                List<DataRow> rows = table.Select().Take(e.RowIndex + 1).Where(r => Convert.ToInt32(r["IsSummaryRow"]) == 1).ToList();
                 int num = e.RowIndex - rows.Count + 1;
                 bool isSummaryRow = Convert.ToInt32(table.Rows[e.RowIndex]["IsSummaryRow"]) == 1;
                 if (!isSummaryRow) e.Graphics.DrawString(num.ToString(), dgv.DefaultCellStyle.Font, brush, e.RowBounds.Location.X + 10, e.RowBounds.Location.Y + 4);
@@ -59,8 +59,7 @@ namespace EVMETOR.DownLoad
             else
             {
                 SizeF size = e.Graphics.MeasureString((e.RowIndex + 1).ToString(), dgv.DefaultCellStyle.Font);
-                int rowNumber = 1;
-                float height = size.Height * rowNumber;
+                float height = size.Height;
                 float newY = e.RowBounds.Location.Y + e.RowBounds.Height / 2f - height / 2;
                 e.Graphics.DrawString((e.RowIndex + 1).ToString(), dgv.DefaultCellStyle.Font, brush, e.RowBounds.Location.X + 10, newY);
 
@@ -93,12 +92,12 @@ namespace EVMETOR.DownLoad
 
             if (per == 2)
             {
-                txtLog.Items[txtLog.Items.Count - 1] = lvItem.Text.ToString();
+                txtLog.Items[txtLog.Items.Count - 1] = lvItem.Text;
                 txtLog.Refresh();
             }
             else
             {
-                txtLog.Items.Add(lvItem.Text.ToString());
+                txtLog.Items.Add(lvItem.Text);
                 txtLog.SelectedIndex = txtLog.Items.Count - 1;
             }
 
@@ -265,7 +264,7 @@ namespace EVMETOR.DownLoad
             string newVersion = UpgradeUtils.CheckLastServiceVersion(_product);
             DisplayMsg(string.Format("当前服务器最新版本：{0} ", newVersion), 0);
             Version newVer = null;
-            Version oldVer = null; ;
+            Version oldVer = null;
             Version.TryParse(newVersion, out newVer);
             Version.TryParse(version, out oldVer);
             if (newVer == null || newVer <= oldVer)
@@ -390,8 +389,7 @@ namespace EVMETOR.DownLoad
                     throw new InvalidOperationException(string.Format("文件:{0}不存在！", file));
                 }
 
-                FileVersionInfo vi = FileVersionInfo.GetVersionInfo(file);
-                return vi;
+                return FileVersionInfo.GetVersionInfo(file);
             }
             catch (Exception)
             {
@@ -461,8 +459,8 @@ namespace EVMETOR.DownLoad
                     this.DisplayMsg(string.Format("正在更新文件:{0}", item.Name), 0);
                     if (!File.Exists(item.TempFile))
                     {
-                        msg = string.Format("文件[{0}]不存在，下载数据异常", item.TempFile.ToString());
-                        Program.Log(string.Format("文件[{0}]不存在，下载数据异常，将重新进行下载", item.TempFile.ToString()));
+                        msg = string.Format("文件[{0}]不存在，下载数据异常", item.TempFile);
+                        Program.Log(string.Format("文件[{0}]不存在，下载数据异常，将重新进行下载", item.TempFile));
                         isreload = true;
                         break;
                     }
@@ -474,7 +472,7 @@ namespace EVMETOR.DownLoad
                     }
                     catch (Exception ex)
                     {
-                        msg = string.Format("覆盖文件{0}失败:" + ex.Message.ToString(), item.DownloadFileName); Program.Log("覆盖文件失败:" + ex.ToString()); return false;
+                        msg = string.Format("覆盖文件{0}失败:" + ex.Message, item.DownloadFileName); Program.Log("覆盖文件失败:" + ex.ToString()); return false;
                     }
                     if (string.IsNullOrEmpty(item.RelativePath) || item.RelativePath.Equals("\\") ||
                         item.RelativePath.Equals("/"))
@@ -496,8 +494,8 @@ namespace EVMETOR.DownLoad
                         this.DisplayMsg(string.Format("正在更新文件:{0}", item.Name), 0);
                         if (!File.Exists(item.TempFile))
                         {
-                            msg = string.Format("文件[{0}]不存在，下载数据异常", item.TempFile.ToString());
-                            Program.Log(string.Format("文件[{0}]不存在，下载数据异常，将重新进行下载", item.TempFile.ToString()));
+                            msg = string.Format("文件[{0}]不存在，下载数据异常", item.TempFile);
+                            Program.Log(string.Format("文件[{0}]不存在，下载数据异常，将重新进行下载", item.TempFile));
                             return false;
                         }
                         if (item.DownloadFileName.ToLower().Contains("evmetor.download")) continue;
@@ -511,7 +509,7 @@ namespace EVMETOR.DownLoad
             }
             catch (Exception ex)
             {
-                msg = string.Format("覆盖文件失败:" + ex.Message.ToString());
+                msg = string.Format("覆盖文件失败:" + ex.Message);
                 Program.Log("覆盖文件失败:" + ex.ToString());
                 return false;
             }
@@ -586,8 +584,7 @@ namespace EVMETOR.DownLoad
 
                 XElement element = new XElement("IsDownLoadFinished");
                 element.Value = "Y";
-                XElement ver = xdoc.Root;
-                ver.Add(element);
+                xdoc.Root.Add(element);
                 xdoc.Save(verFile);
 
                 return files;
@@ -629,7 +626,7 @@ namespace EVMETOR.DownLoad
         /// <returns></returns>
         private bool ExistsConfig(string configName, XDocument xDoc)
         {
-            return !(xDoc.Root.Element(configName) == null);
+            return xDoc.Root.Element(configName) != null;
         }
         #endregion myRegion
 

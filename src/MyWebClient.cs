@@ -62,7 +62,7 @@ namespace EVMETOR.DownLoad
                 http.UserAgent = UserAgent;
                 http.Referer = Referer;
                 // Reload skips any cached copy so an updater never receives stale files.
-                http.CachePolicy = new RequestCachePolicy(RequestCacheLevel.Reload); ;
+                http.CachePolicy = new RequestCachePolicy(RequestCacheLevel.Reload);
             }
 
             return w;
@@ -113,9 +113,7 @@ namespace EVMETOR.DownLoad
             }
             // A new request is needed because a request that has already been sent cannot be sent
             // again.
-            WebRequest request2 = GetWebRequest(address);
-
-            return request2.GetResponse();
+            return GetWebRequest(address).GetResponse();
         }
         public static bool TryCreateUrlFromPartialAddress(string address, out Uri url)
         {

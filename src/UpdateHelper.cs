@@ -111,9 +111,7 @@ namespace EVMETOR.DownLoad
                 {
                     throw new InvalidOperationException(string.Format("文件:{0}不存在！", file));
                 }
-                FileVersionInfo info = FileVersionInfo.GetVersionInfo(file);
-
-                return info;
+                return FileVersionInfo.GetVersionInfo(file);
             }
             catch (Exception)
             {
@@ -212,8 +210,7 @@ namespace EVMETOR.DownLoad
                     && !string.IsNullOrEmpty(ver) && version.Equals(ver, StringComparison.CurrentCultureIgnoreCase))
                 {
                     //判断下载版本目录中的文件是否和version.xml中对应
-                    var file = Path.Combine(UpdateCachePath, productName, "version.xml");
-                    downLoadFiles = GetDownLoadedFiles(file);
+                    downLoadFiles = GetDownLoadedFiles(verFile);
                     if (downLoadFiles == null || downLoadFiles.Count() <= 0)
                     {
                         return true;
@@ -381,8 +378,7 @@ namespace EVMETOR.DownLoad
                 isDownLoadFinished = true;
                 var ele = new XElement("IsDownLoadFinished");
                 ele.Value = "Y";
-                var node = xDoc.Root;
-                node.Add(ele);
+                xDoc.Root.Add(ele);
                 xDoc.Save(verFile);
 
                 return files;
@@ -487,8 +483,8 @@ namespace EVMETOR.DownLoad
                     _refreshUI(string.Format(@"正在更新文件:{0}", item.Name), _per);
                     if (!File.Exists(item.TempFile))
                     {
-                        msg = string.Format(@"文件[{0}]不存在，下载数据异常", item.TempFile.ToString());
-                        Program.Log(string.Format(@"文件[{0}]不存在，下载数据异常，将重新进行下载", item.TempFile.ToString()));
+                        msg = string.Format(@"文件[{0}]不存在，下载数据异常", item.TempFile);
+                        Program.Log(string.Format(@"文件[{0}]不存在，下载数据异常，将重新进行下载", item.TempFile));
                         isReload = true;
                         break;
                     }
@@ -521,8 +517,8 @@ namespace EVMETOR.DownLoad
                         _refreshUI(string.Format(@"正在更新文件:{0}", item.Name), _per);
                         if (!File.Exists(item.TempFile))
                         {
-                            msg = string.Format(@"文件[{0}]不存在，下载数据异常", item.TempFile.ToString());
-                            Program.Log(string.Format(@"文件[{0}]不存在，下载数据异常，将重新进行下载", item.TempFile.ToString()));
+                            msg = string.Format(@"文件[{0}]不存在，下载数据异常", item.TempFile);
+                            Program.Log(string.Format(@"文件[{0}]不存在，下载数据异常，将重新进行下载", item.TempFile));
                             return false;
                         }
 
@@ -546,7 +542,7 @@ namespace EVMETOR.DownLoad
             }
             catch (Exception exp)
             {
-                msg = string.Format("覆盖文件失败:" + exp.Message.ToString());
+                msg = string.Format("覆盖文件失败:" + exp.Message);
                 Program.Log("覆盖文件失败:" + exp.ToString());
                 return false;
             }
@@ -766,7 +762,7 @@ namespace EVMETOR.DownLoad
         {
             try
             {
-                var clientFile = Path.Combine(UpdateTargetPath, "Data", System.IO.Path.Combine("EVMETOR.Client.xml"));
+                var clientFile = Path.Combine(UpdateTargetPath, "Data", "EVMETOR.Client.xml");
                 var srcXml = XDocument.Load(clientFile);
 
                 #region 保存配置
@@ -790,7 +786,7 @@ namespace EVMETOR.DownLoad
         }
         private bool ExistsConfig(string configName, XDocument xDoc)
         {
-            return !(xDoc.Root.Element(configName) == null);
+            return xDoc.Root.Element(configName) != null;
         }
         #endregion
     }

@@ -47,9 +47,7 @@ namespace EVMETOR.DownLoad
         /// <returns></returns>
         public static string CheckLastVersion()
         {
-            string result = UpgradeUtils.InvokeUpdateService("CheckLastVersion");
-  
-            return result;
+            return UpgradeUtils.InvokeUpdateService("CheckLastVersion");
         }
 
         /// <summary>
@@ -58,9 +56,7 @@ namespace EVMETOR.DownLoad
         /// <returns></returns>
         public static string CheckLastServiceVersion(string product)
         {
-            string result = UpgradeUtils.InvokeUpdateService(string.Format("CheckLastServiceVersion?product={0}", product));
-
-            return result;
+            return UpgradeUtils.InvokeUpdateService(string.Format("CheckLastServiceVersion?product={0}", product));
         }
 
         /// <summary>
@@ -80,9 +76,7 @@ namespace EVMETOR.DownLoad
                 throw new ArgumentException("参数:product非法");
             }
             string url = string.Format("GetVersionFile?version={0}&product={1}", version, product);
-            string result = UpgradeUtils.InvokeUpdateService(url);
-
-            return result;
+            return UpgradeUtils.InvokeUpdateService(url);
         }
 
         /// <summary>

@@ -39,7 +39,7 @@ namespace EVMETOR.DownLoad
                     FileAttributes fileAttributes = File.GetAttributes(filePath);
                     // Only the read-only attribute is cleared before retrying; if the file is not
                     // read-only the access error propagates.
-                    if (((fileAttributes & FileAttributes.ReadOnly)).Equals(FileAttributes.ReadOnly))
+                    if ((fileAttributes & FileAttributes.ReadOnly) == FileAttributes.ReadOnly)
                     {
                         File.SetAttributes(filePath, fileAttributes & ~ FileAttributes.ReadOnly);
                         File.Delete(filePath);
