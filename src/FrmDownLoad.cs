@@ -318,8 +318,8 @@ namespace EVMETOR.DownLoad
                 this.dgvDown.Refresh();
             }));
             string msg = string.Empty;
-            bool isSuccess = CopyFiles(version, files, ref msg);
-            if (!isSuccess)
+            bool isCopied = CopyFiles(version, files, ref msg);
+            if (!isCopied)
             {
                 MessageBox.Show(msg, "提示", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 Environment.Exit(0);
@@ -453,7 +453,7 @@ namespace EVMETOR.DownLoad
         {
             try
             {
-                bool isreload = false;
+                bool isReload = false;
                 foreach (var item in files)
                 {
                     this.DisplayMsg(string.Format("正在更新文件:{0}", item.Name), 0);
@@ -461,7 +461,7 @@ namespace EVMETOR.DownLoad
                     {
                         msg = string.Format("文件[{0}]不存在，下载数据异常", item.TempFile);
                         Program.Log(string.Format("文件[{0}]不存在，下载数据异常，将重新进行下载", item.TempFile));
-                        isreload = true;
+                        isReload = true;
                         break;
                     }
                     try
@@ -486,7 +486,7 @@ namespace EVMETOR.DownLoad
                         File.Copy(item.TempFile, Path.Combine(this.DownBakFile, item.RelativePath, item.Name), true);
                     }
                 }
-                if (isreload)
+                if (isReload)
                 {
                     DownLoadFiles(version, ref files);
                     foreach (var item in files)
